@@ -253,7 +253,7 @@ namespace ncalldn {
                 }
                 System.Uri url = new System.Uri(mIndex);
                 mDnUrlDir = url.Scheme + "://";
-                mDnUrlDir += url.Host;
+                mDnUrlDir += url.Authority;
                 for (int i = 0; i < url.Segments.Length - 1; i++) {
                     mDnUrlDir += url.Segments[i];
                 }
