@@ -6,7 +6,7 @@ namespace ncalldn.Tests {
     /// its windows through X (under xvfb-run). The tests of one class run one at a time.
     /// </summary>
     public class DnMainTests : System.IDisposable {
-        private const string FullIndex = "client.exe\nreadme.txt\n\npack.zip\n";
+        private static readonly string mFullIndex = "client.exe\nreadme.txt\n\npack.zip\n";
         private static readonly string mExeDir = System.AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string mDnFolder = System.IO.Path.Combine(mExeDir, "download");
         private readonly string mTarget = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
@@ -49,7 +49,7 @@ namespace ncalldn.Tests {
 
         [Xunit.Fact]
         public void updateInstallsEveryListedFileIntoTheTarget() {
-            update(FullIndex, "data/b.txt");
+            update(mFullIndex, "data/b.txt");
             Xunit.Assert.Equal(mFiles["client.exe"], System.IO.File.ReadAllBytes(inTarget("client.exe")));
             Xunit.Assert.Equal("readme", System.IO.File.ReadAllText(inTarget("readme.txt")));
             Xunit.Assert.Equal("a.txt", System.IO.File.ReadAllText(inTarget("a.txt")));
@@ -62,7 +62,7 @@ namespace ncalldn.Tests {
 
         [Xunit.Fact]
         public void runStartsTheClientInTheTargetAndCloses() {
-            update(FullIndex, "data/b.txt");
+            update(mFullIndex, "data/b.txt");
             click("실행");
             Xunit.Assert.True(mProc.WaitForExit(60000));
             Xunit.Assert.True(waitFor(() => System.IO.File.Exists(inTarget("client.started"))));
@@ -72,11 +72,11 @@ namespace ncalldn.Tests {
 
         [Xunit.Fact]
         public void cancelClosesAndKeepsTheDownloadOnlyWhenUnchecked() {
-            update(FullIndex, "data/b.txt");
+            update(mFullIndex, "data/b.txt");
             click("취소");
             Xunit.Assert.True(mProc.WaitForExit(60000));
             Xunit.Assert.False(System.IO.Directory.Exists(mDnFolder));
-            update(FullIndex, "data/b.txt");
+            update(mFullIndex, "data/b.txt");
             click("다운로드 파일 삭제");
             click("취소");
             Xunit.Assert.True(mProc.WaitForExit(60000));
