@@ -117,10 +117,13 @@ namespace ncalldn {
                           new DownInf(mDnFolder + "\\" + (string)mDnFiles[0],
                           downType.file, 0);
                         mWebCli.DownloadFileAsync(url, userSt.mFile, userSt);
+                    } else {
+                        onDone();
                     }
                     PgTot.Maximum = mDnFiles.Count;
                 }
             } catch (System.Exception) {
+                onFail();
             }
         }
 
@@ -159,6 +162,7 @@ namespace ncalldn {
                 btnOk.Enabled = true;
             } catch(System.Exception e) {
                 System.Console.WriteLine(e.StackTrace);
+                doFail();
             }
         }
 
@@ -213,6 +217,7 @@ namespace ncalldn {
             }
           } catch (System.Exception e) {
             System.Console.WriteLine(e.StackTrace);
+            throw;
           }
         }
 

@@ -91,6 +91,16 @@ namespace ncalldn.Tests {
             start(mUrl, mTarget, "client.exe");
             closeMessage();
             Xunit.Assert.Empty(System.IO.Directory.GetFileSystemEntries(mTarget));
+            byte[] cut = mFiles["pack.zip"];
+            System.Array.Resize(ref cut, 40);
+            mFiles["pack.zip"] = cut;
+            mFiles["index.txt"] = System.Text.Encoding.UTF8.GetBytes("pack.zip\n");
+            start(mUrl, mTarget, "client.exe");
+            closeMessage();
+            mFiles["index.txt"] = System.Text.Encoding.UTF8.GetBytes("\n../readme.txt\n");
+            start(mUrl, mTarget, "client.exe");
+            Xunit.Assert.True(waitFor(() => { click("실행"); return windowId("ncalldn") != null; }));
+            closeMessage();
             update("readme.txt\n", "readme.txt");
             click("실행");
             closeMessage();
