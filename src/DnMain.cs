@@ -69,7 +69,6 @@ namespace ncalldn {
           System.ComponentModel.AsyncCompletedEventArgs e) {
             if (!e.Cancelled) {
                 if (e.Error == null) {
-                    System.Uri url = new System.Uri(mIndex);
                     DownInf userSt = (DownInf)e.UserState;
                     if (userSt.mType == downType.index) {
                         parseIndex(userSt.mFile);
