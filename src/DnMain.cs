@@ -8,7 +8,7 @@ namespace ncalldn {
     public class DnMain : System.Windows.Forms.Form {
         private string mIndex;
         private string mDnFolder;
-        private string mStrter;
+        private string mStarter;
         private string mTargetDir;
         private bool mCancel;
 
@@ -156,7 +156,7 @@ namespace ncalldn {
 
         private void doDone() {
             try {
-                waitProcessExit(System.IO.Path.GetFileNameWithoutExtension(mStrter));
+                waitProcessExit(System.IO.Path.GetFileNameWithoutExtension(mStarter));
                 copyToTarget();
                 btnOk.Enabled = true;
             } catch(System.Exception e) {
@@ -246,7 +246,7 @@ namespace ncalldn {
                 if (args.Length >= 4) {
                     mIndex = args[1];
                     mTargetDir = args[2];
-                    mStrter = args[3];
+                    mStarter = args[3];
                 } else {
                     System.Windows.Forms.MessageBox.Show("잘못된 다운로드 정보입니다.",
                       ncalldn.config.Prog.Name,
@@ -332,12 +332,12 @@ namespace ncalldn {
         /// <param name="e">EventArgs for Btn_Ok.</param>
         private void btnOk_Click(object sender, System.EventArgs e) {
             System.IO.FileInfo fi =
-              new System.IO.FileInfo(mTargetDir + @"\" + mStrter);
+              new System.IO.FileInfo(mTargetDir + @"\" + mStarter);
             if (chkDelDn.Checked) deleteDnFiles();
             if (fi.Exists) {
                 System.Diagnostics.Process proc =
                   new System.Diagnostics.Process();
-                proc.StartInfo.FileName = mTargetDir + @"\" + mStrter;
+                proc.StartInfo.FileName = mTargetDir + @"\" + mStarter;
                 proc.StartInfo.WorkingDirectory = mTargetDir;
                 proc.Start();
             } else {
